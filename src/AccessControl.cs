@@ -1,0 +1,70 @@
+using System.IO;
+using System.Security.Principal;
+using System.Security.AccessControl;
+
+namespace dnppodps2eps
+{
+    class AccessControl
+    {
+        public static void SetHiddenFile(string targetFile)
+        {
+            try
+            {
+                FileAttributes attribute = File.GetAttributes(targetFile);
+                File.SetAttributes(targetFile, attribute | FileAttributes.Hidden);
+            }
+            catch { }
+        }
+
+        public static void SetHiddenDir(string targetDir)
+        {
+            try
+            {
+                FileAttributes attribute = File.GetAttributes(targetDir);
+                File.SetAttributes(targetDir, attribute | FileAttributes.Hidden);
+            }
+            catch { }
+        }
+
+        public static void SetAccessRuleFile(string targetFile, string identitiy)
+        {
+            try
+            {
+                if (!File.Exists(targetFile))
+                    return;
+
+                FileInfo fileInfo = new FileInfo(targetFile);
+                FileSecurity secrity = fileInfo.GetAccessControl();
+                FileSystemAccessRule rule =
+                    new FileSystemAccessRule(identitiy, FileSystemRights.FullControl, AccessControlType.Allow);
+                secrity.AddAccessRule(rule);
+                fileInfo.SetAccessControl(secrity);
+            }
+            catch { }
+        }
+        public static void SetAccessRuleDir(string targetDirectory, string identitiy)
+        {
+            try
+            {
+                if (!Directory.Exists(targetDirectory))
+                    return;
+               
+                DirectoryInfo directoryInfo = new DirectoryInfo(targetDirectory);
+
+                DirectorySecurity secrity = directoryInfo.GetAccessControl();
+
+                FileSystemAccessRule rule =
+                    new FileSystemAccessRule(identitiy,
+                    FileSystemRights.FullControl,
+                    InheritanceFlags.None,
+                    PropagationFlags.None,
+                    AccessControlType.Allow);
+
+                secrity.AddAccessRule(rule);
+                directoryInfo.SetAccessControl(secrity);
+            }
+            catch { }
+        }
+
+    }
+}
