@@ -72,7 +72,7 @@ namespace dnppodps2eps
 					backup = true;
 				}
 				
-				ChannelServices.RegisterChannel(client,true);
+				ChannelServices.RegisterChannel(client, (object)client is ISecurableChannel);
 
 				ListenMessage messaegs = null;
             
