@@ -42,8 +42,6 @@ namespace dnppodps2eps
            
 			psDir = Path.Combine(psDir, workDir);
             Directory.CreateDirectory(psDir);
-            AccessControl.SetAccessRuleDir(psDir, "users");
-            AccessControl.SetAccessRuleDir(psDir, "everyone");
 
 			psfile = Path.Combine(psDir , psFileName);
 			File.Move(psFilePath, psfile);
@@ -52,6 +50,7 @@ namespace dnppodps2eps
 			{
 				throw new Exception("Argument exception. File not found. or illegal document.");
 			}
+            AccessControl.SetAccessRuleDir(psDir, username);
 			return true;
 		}
 
