@@ -73,22 +73,22 @@ namespace dnppodps2eps
 				
 				ChannelServices.RegisterChannel(client, (object)client is ISecurableChannel);
 
-				ListenMessage messaegs = null;
+				ListenMessage message = null;
             
 				if(backup) 
 				{
 					Trace.WriteLine("use backup name");
-					messaegs = (ListenMessage)Activator.GetObject(
+					message = (ListenMessage)Activator.GetObject(
 						typeof(ListenMessage), "ipc://backup_PS2EPS/message");
 				}
 				else 
 				{
 					Trace.WriteLine("use creator name (" + username + ")");
-					messaegs = (ListenMessage)Activator.GetObject(
+					message = (ListenMessage)Activator.GetObject(
 						typeof(ListenMessage), "ipc://" + username + "_PS2EPS/message");
 				}
             
-				messaegs.Call( psfile );
+				message.Call( psfile );
 			}
 			catch (Exception e)
 			{
