@@ -34,11 +34,11 @@ namespace dnppodps2eps
                     return;
 
                 FileInfo fileInfo = new FileInfo(targetFile);
-                FileSecurity secrity = fileInfo.GetAccessControl();
+                FileSecurity security = fileInfo.GetAccessControl();
                 FileSystemAccessRule rule =
                     new FileSystemAccessRule(identitiy, FileSystemRights.FullControl, AccessControlType.Allow);
-                secrity.AddAccessRule(rule);
-                fileInfo.SetAccessControl(secrity);
+                security.AddAccessRule(rule);
+                fileInfo.SetAccessControl(security);
             }
             catch { }
         }
@@ -51,7 +51,7 @@ namespace dnppodps2eps
                
                 DirectoryInfo directoryInfo = new DirectoryInfo(targetDirectory);
 
-                DirectorySecurity secrity = directoryInfo.GetAccessControl();
+                DirectorySecurity security = directoryInfo.GetAccessControl();
 
                 FileSystemAccessRule rule =
                     new FileSystemAccessRule(identitiy,
@@ -60,8 +60,8 @@ namespace dnppodps2eps
                     PropagationFlags.None,
                     AccessControlType.Allow);
 
-                secrity.AddAccessRule(rule);
-                directoryInfo.SetAccessControl(secrity);
+                security.AddAccessRule(rule);
+                directoryInfo.SetAccessControl(security);
             }
             catch { }
         }
