@@ -26,7 +26,7 @@ namespace dnppodps2eps
             catch { }
         }
 
-        public static void SetAccessRuleFile(string targetFile, string identitiy)
+        public static void SetAccessRuleFile(string targetFile, string identity)
         {
             try
             {
@@ -36,13 +36,13 @@ namespace dnppodps2eps
                 FileInfo fileInfo = new FileInfo(targetFile);
                 FileSecurity security = fileInfo.GetAccessControl();
                 FileSystemAccessRule rule =
-                    new FileSystemAccessRule(identitiy, FileSystemRights.FullControl, AccessControlType.Allow);
+                    new FileSystemAccessRule(identity, FileSystemRights.FullControl, AccessControlType.Allow);
                 security.AddAccessRule(rule);
                 fileInfo.SetAccessControl(security);
             }
             catch { }
         }
-        public static void SetAccessRuleDir(string targetDirectory, string identitiy)
+        public static void SetAccessRuleDir(string targetDirectory, string identity)
         {
             try
             {
@@ -54,7 +54,7 @@ namespace dnppodps2eps
                 DirectorySecurity security = directoryInfo.GetAccessControl();
 
                 FileSystemAccessRule rule =
-                    new FileSystemAccessRule(identitiy,
+                    new FileSystemAccessRule(identity,
                     FileSystemRights.FullControl,
                     InheritanceFlags.None,
                     PropagationFlags.None,
